@@ -18,7 +18,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using WPFTransitionLibrary.Controls.TagParser;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace ScriptPortal.Vegas.TransitionWPF

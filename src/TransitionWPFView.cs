@@ -23,7 +23,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
         /// names and the favourites. The fixed categories and the favourite sync follow.
         /// </summary>
         public TransitionWPF(Vegas vegas, DockableControl view)
-            : base(vegas, view, VIDEOPLUGINPOOLCONTEXT.NONE)
+            : base(vegas, view, VIDEOPLUGINPOOLCONTEXT.VIDEOPLUGINPOOLCONTEXT_VIDEOPLUGINPOOLCONTEXT_TRANSITIONS)
         {
             InitializeComponent();
             SetupSkins();
@@ -492,7 +492,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             PluginButton_Click(
                 m_Info,
                 sender,
-                VIDEOPLUGINPOOLCONTEXT.NONE, 
+                VIDEOPLUGINPOOLCONTEXT.VIDEOPLUGINPOOLCONTEXT_VIDEOPLUGINPOOLCONTEXT_TRANSITIONS, 
                 _listViewPresets, 
                 _listViewPlugins, 
                 SearchFieldText);
@@ -507,7 +507,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             PluginButton_Click(
                 m_Info,
                 sender,
-                VIDEOPLUGINPOOLCONTEXT.NONE, 
+                VIDEOPLUGINPOOLCONTEXT.VIDEOPLUGINPOOLCONTEXT_VIDEOPLUGINPOOLCONTEXT_TRANSITIONS, 
                 _listViewPresets, 
                 _listViewPlugins,
                 SearchFieldText);
@@ -533,7 +533,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
         }
         protected override void ThumbnailGenerator(PresetItem newItem)
         {
-            ThumbnailGenerator(newItem, VIDEOPLUGINPOOLCONTEXT.NONE, "");
+            ThumbnailGenerator(newItem, VIDEOPLUGINPOOLCONTEXT.VIDEOPLUGINPOOLCONTEXT_VIDEOPLUGINPOOLCONTEXT_TRANSITIONS, "");
         }
     }
 }
