@@ -84,6 +84,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 foreach (PluginButton pluginbutton in listPluginButtonsFavorites)
                 {
                     SyncFavoriteStatus(pluginbutton.UniqueID, true);
+                    // The restored copies carry no Click handler of their own.
+                    pluginbutton.Click += ToggleButton_Click;
                 }
             }
         }
@@ -281,7 +283,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void SetupFilterOptions()
         {
-            m_List1.ItemsSource  = thirdPartyGroups;
+            m_List1.ItemsSource  = listThirdPartyGroups;
  
  			// Fix for dropdowns that open towards the top when initially clicking on the dropdown
  			m_BtnDropDown.IsChecked = true;

@@ -76,6 +76,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 foreach (PluginButton item in listPluginButtonsFavorites)
                 {
                     SyncFavoriteStatus(item.UniqueID, true);
+                    // The restored copies carry no Click handler of their own.
+                    item.Click += ToggleButton_Click;
                 }
             }
         }

@@ -731,9 +731,11 @@ namespace ScriptPortal.Vegas.TransitionWPF
                     if (!group.Contains("VEGAS"))
                     {
                         // This also changes the group of the button already in the full list; the
-                        // third-party list gets its own copy.
+                        // third-party list gets its own copy, with its own Click handler.
                         button.Group = group;
-                        listPluginButtonsThirdParty.Add(new PluginButton(button));
+                        PluginButton thirdPartyButton = new PluginButton(button);
+                        thirdPartyButton.Click += clickEvent;
+                        listPluginButtonsThirdParty.Add(thirdPartyButton);
 
                         if (!listThirdPartyGroups.Contains(group))
                         {

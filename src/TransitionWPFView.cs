@@ -75,6 +75,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 foreach (PluginButton button in listPluginButtonsFavorites)
                 {
                     SyncFavoriteStatus(button.UniqueID, true);
+                    // The restored copies carry no Click handler of their own.
+                    button.Click += ToggleButton_Click;
                 }
             }
         }

@@ -79,6 +79,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 foreach (PluginButton item in listPluginButtonsFavorites)
                 {
                     SyncFavoriteStatus(item.UniqueID, true);
+                    // The restored copies carry no Click handler of their own.
+                    item.Click += ToggleButton_Click;
                 }
             }
         }
@@ -561,6 +563,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     SyncList(listPluginButtonsAll, uniqueID, isFavorited);
+                    SyncList(listPluginButtonsAi, uniqueID, isFavorited);
                     SyncList(listPluginButtonsCreative, uniqueID, isFavorited);
                     SyncList(listPluginButtonsColor, uniqueID, isFavorited);
                     SyncList(listPluginButtonsUtility, uniqueID, isFavorited);
@@ -579,8 +582,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         /// <summary>
         /// Arrow keys move the selection one item and clamp it to the list, so Up on the first item
-        /// and Down on the last stay put; on an empty list the index ends up at -1 and the indexer
-        /// throws.
+        /// and Down on the last stay put; on an empty list the index ends up at -1 and nothing is
+        /// clicked.
         /// </summary>
         protected void ScrollViewer_KeyDown(object sender, KeyEventArgs e)
         {
@@ -603,7 +606,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 selectedIndex = (listView.Items.Count - 1);
 
 
-            PluginButton button = listView.Items[selectedIndex] as PluginButton;
+            PluginButton button = selectedIndex >= 0 ? listView.Items[selectedIndex] as PluginButton : null;
             if (button != null)
             {
                 // Raising Click goes through the same handler as a mouse click, so the preset pane
