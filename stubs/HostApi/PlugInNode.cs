@@ -49,7 +49,7 @@ namespace ScriptPortal.Vegas
         /// <summary>
         /// A pool: its children are the given PlugIn elements.
         /// </summary>
-        public PlugInNode(IEnumerable<XElement> plugIns)
+        internal PlugInNode(IEnumerable<XElement> plugIns)
         {
             children = plugIns.Select(p => new PlugInNode(p)).ToList();
             Presets = new List<EffectPreset>();

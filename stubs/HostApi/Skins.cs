@@ -1,5 +1,5 @@
-// Stand-in for the host editor's skins: the skin colours are the system colours of the same names
-// (ButtonText is the system ControlText, the colour of button text).
+// Stand-in for the host editor's API: its skins. The skin colours are the system colours of the
+// same names (ButtonText is the system ControlText, the colour of button text).
 using System.Drawing;
 
 namespace ScriptPortal.MediaSoftware.Skins

@@ -1,4 +1,4 @@
-// Stand-in for the host editor's UI helpers.
+// Stand-in for the host editor's API: its UI helpers.
 using System.Windows;
 using System.Windows.Media;
 
