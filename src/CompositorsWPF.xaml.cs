@@ -517,6 +517,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            base.SearchBox_TextChanged(sender, e);
             CollectionViewSource.GetDefaultView(m_All_category.ItemsSource).Refresh();
             // The same deselect and reselect step reruns OnTabSelected, so the preset pane follows
             // the newly filtered plugin list.

@@ -584,6 +584,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            base.SearchBox_TextChanged(sender, e);
             //Afther Filter
             CollectionViewSource.GetDefaultView(m_All_category.ItemsSource).Refresh();
 

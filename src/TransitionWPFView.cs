@@ -338,6 +338,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            base.SearchBox_TextChanged(sender, e);
             CollectionViewSource.GetDefaultView(m_All_category.ItemsSource).Refresh();
 
             // After the filter refresh, the "All" tab is reselected the same way so its Selected

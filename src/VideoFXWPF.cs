@@ -669,6 +669,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            base.SearchBox_TextChanged(sender, e);
             // Only the All tab's view has the search filter, so only that view is refreshed.
             CollectionViewSource.GetDefaultView(m_All_category.ItemsSource).Refresh();
             // The same deselect and reselect as in OnLoad, so the All tab rebuilds its preset pane
