@@ -1008,11 +1008,18 @@ namespace ScriptPortal.Vegas.TransitionWPF
         public ListView _listViewPresets { get; set; }
 
         /// <summary>
+        /// Acts only on the TabItem's own Selected event, not on one that bubbles up from a list
+        /// item selected inside the tab.
         /// Assumes the tab's Grid has the plugin ScrollViewer at child 0 and the preset
         /// ScrollViewer at child 2.
         /// </summary>
         protected void OnTabSelected(object sender, RoutedEventArgs e)
         {
+            if (e.OriginalSource != sender)
+            {
+                return;
+            }
+
             bool buttonClicked = false;
             // Clearing lastID makes the re-raised Click rebuild the preset list even when the
             // checked plugin has not changed.
