@@ -22,6 +22,7 @@ namespace ScriptPortal.Vegas
     public class PlugInNode : IEnumerable<PlugInNode>
     {
         private readonly List<PlugInNode> children;
+        private readonly XElement source;
         private int presetIndex = 0;
 
         public string Name { get; }
@@ -62,6 +63,7 @@ namespace ScriptPortal.Vegas
         private PlugInNode(XElement plugIn)
         {
             children = new List<PlugInNode>();
+            source = plugIn;
             Name = (string)plugIn.Attribute("Name");
             UniqueID = (string)plugIn.Attribute("UniqueID");
             Info = (string)plugIn.Attribute("Info") ?? "";
@@ -76,9 +78,14 @@ namespace ScriptPortal.Vegas
             return Presets[index].Name;
         }
 
+        /// <summary>
+        /// Each call gives a node of its own for the plug-in, so the preset that InitPlugin
+        /// chooses stays with the caller that chose it.
+        /// </summary>
         public PlugInNode FindChildByUniqueID(string uniqueID)
         {
-            return children.FirstOrDefault(c => c.UniqueID == uniqueID);
+            PlugInNode child = children.FirstOrDefault(c => c.UniqueID == uniqueID);
+            return child == null ? null : new PlugInNode(child.source);
         }
 
         /// <summary>
