@@ -5,6 +5,10 @@ using System.Windows.Interop;
 using ScriptPortal.Vegas;
 using ScriptPortal.Vegas.TransitionWPF;
 
+// The panels size their thumbnail bitmaps from the host's UI scale (1 here), so the example runs
+// at 96 DPI and Windows scales its window.
+[assembly: System.Windows.Media.DisableDpiAwareness]
+
 namespace PanelHost
 {
     /// <summary>
@@ -20,6 +24,10 @@ namespace PanelHost
             Application application = new Application();
             string plugInList = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlugIns.xml");
             Vegas vegas = new Vegas(plugInList);
+            // One selected video track holding one selected video event, at 0 s and 10 s long.
+            Track track = vegas.Project.AddVideoTrack();
+            track.Selected = true;
+            track.Events.Add(new VideoEvent(new Timecode("00:00:00.000"), new Timecode("00:00:10.000")) { Selected = true });
             DockableControl view = new DockableControl();
 
             PlugInWindowBase panel;
