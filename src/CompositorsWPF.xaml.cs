@@ -441,6 +441,10 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         protected void ScrollViewer_KeyDown(object sender, KeyEventArgs e)
         {
+            // Other keys, such as Tab, are left to the list and to keyboard navigation.
+            if (e.Key != Key.Down && e.Key != Key.Up)
+                return;
+
             ScrollViewer scrollviewer = sender as ScrollViewer;
             ListView listBox = scrollviewer.TemplatedParent as ListView;
 
@@ -475,7 +479,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 Item.IsChecked = true;
             }
             
-            // The key is always handled, so the ScrollViewer never scrolls on arrow keys itself.
+            // The arrow key is handled, so the ScrollViewer never scrolls on arrow keys itself.
             e.Handled = true;
         }
 

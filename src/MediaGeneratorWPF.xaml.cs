@@ -497,6 +497,12 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         protected void ScrollViewer_KeyDown(object sender, KeyEventArgs e)
         {
+            // Only Up and Down are handled here; other keys such as Tab keep their usual meaning.
+            if (e.Key != Key.Down && e.Key != Key.Up)
+            {
+                return;
+            }
+
             ScrollViewer item = sender as ScrollViewer;
             ListView list = item.TemplatedParent as ListView;
             int counter = list.SelectedIndex;

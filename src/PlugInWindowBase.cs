@@ -1156,12 +1156,17 @@ namespace ScriptPortal.Vegas.TransitionWPF
         }
 
         /// <summary>
-        /// Up and Down move the selection and clamp it at both ends; other keys re-click the
-        /// current item. With an empty list the index ends at -1 and nothing is clicked. Every key
-        /// is marked handled, so the ScrollViewer never scrolls by itself.
+        /// Up and Down move the selection and clamp it at both ends; other keys are left to the
+        /// list and to keyboard navigation. With an empty list the index ends at -1 and nothing is
+        /// clicked. Up and Down are marked handled, so the ScrollViewer never scrolls by itself.
         /// </summary>
         protected void ScrollViewer_KeyDown(object sender, KeyEventArgs e)
         {
+            if (e.Key != Key.Down && e.Key != Key.Up)
+            {
+                return;
+            }
+
             ScrollViewer sv = sender as ScrollViewer;
             ListView lv = sv.TemplatedParent as ListView;
 

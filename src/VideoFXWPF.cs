@@ -587,6 +587,10 @@ namespace ScriptPortal.Vegas.TransitionWPF
         /// </summary>
         protected void ScrollViewer_KeyDown(object sender, KeyEventArgs e)
         {
+            // Other keys, such as Tab, are left to the list and to keyboard navigation.
+            if (e.Key != Key.Down && e.Key != Key.Up)
+                return;
+
             ScrollViewer scrollViewer = sender as ScrollViewer;
             var listView = scrollViewer.TemplatedParent as ListView;
 
