@@ -205,8 +205,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             {
                 // Converts the host's splitter width to unscaled units, truncated. For example, 9
                 // at scale 2.0 gives 4.
-                int size = (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
-                return size;
+                return (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
             }
         }
 
@@ -214,11 +213,11 @@ namespace ScriptPortal.Vegas.TransitionWPF
         {
             get
             {
-                string iconPath = "Resources/FavoriteOn_4x_dark.png";
+                string iconPath;
                 if (myVegas.UIIsLiteInterface())
                 {
                     // Scale above 2 picks the 4x image, above 1 the 2x image, otherwise the 1x
-                    // image; the starting value is always replaced.
+                    // image.
                     iconPath = myVegas.UIScaleFactor() > 2 ? "Resources/FavoriteOn_4x_lite.png" : myVegas.UIScaleFactor() > 1 ? "Resources/FavoriteOn_2x_lite.png" : "Resources/FavoriteOn_lite.png";
                 }
                 else
@@ -233,7 +232,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
         {
             get
             {
-                string iconPath = "Resources/FavoriteOff_4x_dark.png";
+                string iconPath;
                 if (myVegas.UIIsLiteInterface())
                 {
                     iconPath = myVegas.UIScaleFactor() > 2 ? "Resources/FavoriteOff_4x_lite.png" : myVegas.UIScaleFactor() > 1 ? "Resources/FavoriteOff_2x_lite.png" : "Resources/FavoriteOff_lite.png";
@@ -250,7 +249,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
         {
             get
             {
-                string iconPath = "Resources/SearchIcon_4x_dark.png";
+                string iconPath;
                 if (myVegas.UIIsLiteInterface())
                 {
                     iconPath = myVegas.UIScaleFactor() > 2 ? "Resources/SearchIcon_4x_lite.png" : myVegas.UIScaleFactor() > 1 ? "Resources/SearchIcon_2x_lite.png" : "Resources/SearchIcon_lite.png";
@@ -423,7 +422,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             return !slow_ids.Contains(pluginID);
         }
 
-        #region Helper Funtions
+        #region Helper Functions
 
         protected void PluginButton_Click(System.Windows.Controls.TextBlock m_Info, object sender, VIDEOPLUGINPOOLCONTEXT pluginType, System.Windows.Controls.ListView presetListView, System.Windows.Controls.ListView pluginListView, string searchText = null)
         {
@@ -695,7 +694,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                         button.Content = plugin.Name.Replace("VEGAS ", "");
                         // The suffix is the index in the sorted list, so skipped plugins leave
                         // gaps in the numbering.
-                        button.Name = "PluginsAllButton" + (i).ToString();
+                        button.Name = "PluginsAllButton" + i.ToString();
                     }
                     catch (Exception)
                     {
@@ -705,7 +704,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 {
                     button.Group = "ThirdParty";
                     button.Content = plugin.Name;
-                    button.Name = "PluginsAllButton" + (i).ToString();
+                    button.Name = "PluginsAllButton" + i.ToString();
                 }
 
                 button.SetNode(plugin);
@@ -899,7 +898,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             return OutsideDragDistance(diff);
         }
         
-        #endregion Helper Funtions
+        #endregion Helper Functions
 
         #region Thumbnail Size
 
@@ -960,7 +959,6 @@ namespace ScriptPortal.Vegas.TransitionWPF
         protected void SearchCategory(StackPanel source, string target)
         {
             StringComparison comparison = StringComparison.InvariantCultureIgnoreCase;
-            int count = source.Children.Count;
             foreach (PluginButton button in source.Children)
             {
                 if (button.Content.ToString().IndexOf(target, comparison) >= 0)
@@ -983,16 +981,16 @@ namespace ScriptPortal.Vegas.TransitionWPF
                         DependencyObject parent2 = VisualTreeHelper.GetParent(parent);                              // Scroll Viewer
                         DependencyObject parent3 = VisualTreeHelper.GetParent(parent2);                             // Grid
                         DependencyObject parent4 = VisualTreeHelper.GetParent(parent3);                             // Group Grid
-                        DependencyObject child = VisualTreeHelper.GetChild(parent4, 2);                             // Scoller
+                        DependencyObject child = VisualTreeHelper.GetChild(parent4, 2);                             // Scroller
                         DependencyObject content = (child as System.Windows.Controls.ScrollViewer).Content as DependencyObject;
-                        var m_ListViewPlugins = VisualTreeHelper.GetChild(content, 0) as System.Windows.Controls.ListView;
+                        var presetListView = VisualTreeHelper.GetChild(content, 0) as System.Windows.Controls.ListView;
                         itemSource.Clear();
-                        m_ListViewPlugins.ItemsSource = null;
+                        presetListView.ItemsSource = null;
 
                         var tabItem = (parent4 as Grid).Parent as TabItem;
                         var tabControl = tabItem.Parent as TabControl;
                         var gParent = tabControl.Parent as Grid;
-                        var gdlabels = gParent.Children.OfType<Label>().Select(a => a);
+                        var gdlabels = gParent.Children.OfType<Label>();
                         if (gdlabels.Count() > 0)
                         {
                             gdlabels.ToList()[0].Content = "";
@@ -1638,8 +1636,6 @@ namespace ScriptPortal.Vegas.TransitionWPF
         /// </summary>
         protected void CancelPendingThumbRequest()
         {
-            int skipped = 0;
-            int aborted = 0;
             if (asyncOperations != null && asyncOperations.Count > 0)
             {
                 for (int i = asyncOperations.Count - 1; i >= 0; i--)
@@ -1648,14 +1644,12 @@ namespace ScriptPortal.Vegas.TransitionWPF
                     if (op.Status == DispatcherOperationStatus.Completed || op.Status == DispatcherOperationStatus.Aborted)
                     {
                         asyncOperations.RemoveAt(i);
-                        skipped++;
                     }
                     else
                     {
                         if (op.Abort())
                         {
                             asyncOperations.RemoveAt(i);
-                            aborted++;
                         }
                     }
                 }
