@@ -322,7 +322,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                     return true;
                 }
             }
-            catch (Exception e) { }
+            catch (Exception) { }
 
             // Quick preset names are searched as well, so a plugin matches when any one of its
             // presets contains the text.
@@ -395,12 +395,11 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 // form of the ids used in the category lists. Ids that already contain a brace are
                 // left as they are.
                 if (!uniqueID.Contains("{")) { uniqueID = "{" + uniqueID + "}"; }
-                String id = uniqueID;
                 PluginInfo pluginInfo = new PluginInfo();
                 pluginInfo.Plugins = new PluginInfo.plugin[1];
                 pluginInfo.Plugins[0] = new PluginInfo.plugin(
                     "Vegas Transition",
-                    id,
+                    uniqueID,
                     uniqueID,
                     selectedPresetItem.Index);
                 XmlSerializer pluginSerializer = new XmlSerializer(typeof(PluginInfo));
@@ -429,30 +428,30 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         protected override void PluginFavorites_MouseDown(object sender, RoutedEventArgs e)
         {
-            Grid button = ((sender as Image).Parent as Grid);
+            Grid grid = (sender as Image).Parent as Grid;
 
-            PluginButton button2 = (button.TemplatedParent as PluginButton);
+            PluginButton pluginButton = grid.TemplatedParent as PluginButton;
 
             // The clicked button's state is flipped first; the favourites list is then brought
             // into line with it.
-            button2.IsFavorited = !button2.IsFavorited;
+            pluginButton.IsFavorited = !pluginButton.IsFavorited;
 
-            PluginButton pbut = listPluginButtonsFavorites.FirstOrDefault(item => item.UniqueID.Equals(button2.UniqueID));
+            PluginButton favoritedButton = listPluginButtonsFavorites.FirstOrDefault(item => item.UniqueID.Equals(pluginButton.UniqueID));
 
             // When the plugin is not yet a favourite, a copy gets its own Click handler, because
             // the copy lives in a separate collection. Adding it raises CollectionChanged, which
             // saves the list.
-            if (pbut == null)
+            if (favoritedButton == null)
             {
-                PluginButton button3 = new PluginButton(button2);
-                button3.Click += ToggleButton_Click;
-                listPluginButtonsFavorites.Add(button3);
-                SyncFavoriteStatus(button2.UniqueID, true);
+                PluginButton clonedButton = new PluginButton(pluginButton);
+                clonedButton.Click += ToggleButton_Click;
+                listPluginButtonsFavorites.Add(clonedButton);
+                SyncFavoriteStatus(pluginButton.UniqueID, true);
             }
             else
             {
-                listPluginButtonsFavorites.Remove(pbut);
-                SyncFavoriteStatus(button2.UniqueID, false);
+                listPluginButtonsFavorites.Remove(favoritedButton);
+                SyncFavoriteStatus(pluginButton.UniqueID, false);
                 // Once the last favourite is removed, the favourites preset pane is emptied so it
                 // does not keep showing presets of a removed plugin.
                 if (listPluginButtonsFavorites.Count() == 0)
@@ -483,7 +482,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
             }));
             }
-            catch (Exception e) { };
+            catch (Exception) { }
         }
 
         /// <summary>
