@@ -278,7 +278,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 {
                     // The index passed here is a running counter in enumeration order, so it
                     // relies on Presets being enumerated in index order.
-                    plugIn.InitPlugin(count, 1);
+                    plugIn.InitPlugin(count, (int)VIDEOPLUGINPOOLCONTEXT.VIDEOFX);
                     plugIn.AnimatePlugin(1, new IntPtr(-1), cx, cy, false);
                     count++;
                 }
@@ -373,7 +373,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             if (String.IsNullOrEmpty(m_Search_TextBox.Text))
                 return true;
 
-            PluginButton button = (plugin as PluginButton);
+            PluginButton button = plugin as PluginButton;
             string criteria = m_Search_TextBox.Text.ToLower();
 
             bool filter = button.Content.ToString().ToLower().Contains(criteria);
@@ -461,18 +461,16 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 {
                     pluginId = "{" + pluginId + "}";
                 }
-                String pluginUID = pluginId;
                 PluginInfo info = new PluginInfo();
                 info.Plugins = new PluginInfo.plugin[1];
-                info.Plugins[0] = new PluginInfo.plugin("Video FX", pluginUID, pluginId, selectedPresetItem.Index);
+                info.Plugins[0] = new PluginInfo.plugin("Video FX", pluginId, pluginId, selectedPresetItem.Index);
                 XmlSerializer x = new XmlSerializer(typeof(PluginInfo));
 
                 using (System.IO.Stream ms = new System.IO.MemoryStream())
                 {
-                    System.IO.Stream stream = ms;
                     // The payload is encoded as UTF-16 (Encoding.Unicode), which is why the
                     // terminator written after it is two bytes wide rather than one.
-                    var xmlTextWriter = System.Xml.XmlWriter.Create(stream, new XmlWriterSettings() { Encoding = System.Text.Encoding.Unicode });
+                    var xmlTextWriter = System.Xml.XmlWriter.Create(ms, new XmlWriterSettings() { Encoding = System.Text.Encoding.Unicode });
                     x.Serialize(xmlTextWriter, info);
                     // The two trailing zero bytes end the UTF-16 XML with a null terminator (one
                     // 16-bit zero), so the receiver can read the stream as a terminated wide
@@ -607,7 +605,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 selectedIndex = 0;
 
             if (selectedIndex >= listView.Items.Count)
-                selectedIndex = (listView.Items.Count - 1);
+                selectedIndex = listView.Items.Count - 1;
 
 
             PluginButton button = selectedIndex >= 0 ? listView.Items[selectedIndex] as PluginButton : null;
