@@ -70,7 +70,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void UpdateAllTabsAfterLoadingFavorites()
         {
-            //Do a partially sync procedure to update favorite plugins in each tabs
+            //Sync the favorite status of the plugins in each tab
             if (listPluginButtonsFavorites.Count > 0)
             {
                 foreach (PluginButton item in listPluginButtonsFavorites)
@@ -84,10 +84,10 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void LoadUtilityPlugins()
         {
-            List<String> excludedPlugins = new List<string> {
+            List<String> pluginList = new List<string> {
                     "{Svfx:com.ellanix:testpattern}"                    
             };
-            Create_PluginList(ToggleButton_Click, allPluginsDictionary, excludedPlugins, "VEGAS//Utility", "PluginsUtilityButton", ref listPluginButtonsUtility);
+            Create_PluginList(ToggleButton_Click, allPluginsDictionary, pluginList, "VEGAS//Utility", "PluginsUtilityButton", ref listPluginButtonsUtility);
 
             m_Utilities_category.ItemsSource = listPluginButtonsUtility;
             m_Utilities_category.Items.SortDescriptions.Add(new SortDescription("Content", ListSortDirection.Ascending));
@@ -95,28 +95,28 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         private void LoadTitlesAndTextPlugins()
         {
-            List<String> excludedPlugins = new List<string> {
+            List<String> pluginList = new List<string> {
                 "{02FD3B60-986B-11D4-9F6F-00485481BD31}",
                 "{Svfx:com.ellanix:titlesandtext}",
                 "{53FC0B44-BD58-4716-A90F-3EB43168DE81}",
                 "{0FE8789D-0C47-442A-AFB0-0DAF97669317}",
             };
-            Create_PluginList(ToggleButton_Click, allPluginsDictionary, excludedPlugins, "VEGAS//TitlesAndText", "PluginsTitlesAndTextButton", ref listPluginButtonsTitlesAndText);
+            Create_PluginList(ToggleButton_Click, allPluginsDictionary, pluginList, "VEGAS//TitlesAndText", "PluginsTitlesAndTextButton", ref listPluginButtonsTitlesAndText);
 
-            m_TextAndTitless_category.ItemsSource = listPluginButtonsTitlesAndText;
-            m_TextAndTitless_category.Items.SortDescriptions.Add(new SortDescription("Content", ListSortDirection.Ascending));
+            m_TitlesAndText_category.ItemsSource = listPluginButtonsTitlesAndText;
+            m_TitlesAndText_category.Items.SortDescriptions.Add(new SortDescription("Content", ListSortDirection.Ascending));
         }
 
         private void LoadCreativePlugins()
         {
-            List<String> excludedPlugins = new List<string> {
+            List<String> pluginList = new List<string> {
                    "{Svfx:com.ellanix:checkerboard}",
                    "{Svfx:com.ellanix:noisetexture}",
                    "{Svfx:com.ellanix:solidcolor}",
                    "{8B5DEABC-53BD-49F6-9803-367478307A59}"
             };
 
-            Create_PluginList(ToggleButton_Click, allPluginsDictionary, excludedPlugins, "VEGAS//Creative", "PluginsCreativeButton", ref listPluginButtonsCreative);
+            Create_PluginList(ToggleButton_Click, allPluginsDictionary, pluginList, "VEGAS//Creative", "PluginsCreativeButton", ref listPluginButtonsCreative);
 
             m_CreativeGraphic_category.ItemsSource = listPluginButtonsCreative;
             m_CreativeGraphic_category.Items.SortDescriptions.Add(new SortDescription("Content", ListSortDirection.Ascending));
@@ -444,17 +444,17 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 PluginButton currentPlugin = favItem.TemplatedParent as PluginButton;
 
                 //Toggle favorite
-                currentPlugin.IsFavorited = (!currentPlugin.IsFavorited);
+                currentPlugin.IsFavorited = !currentPlugin.IsFavorited;
 
                 PluginButton existPlugin = listPluginButtonsFavorites.FirstOrDefault(item => item.UniqueID.Equals(currentPlugin.UniqueID));
 
                 //Add or Remove from Favorite List
                 if (existPlugin == null)
                 {
-                    PluginButton tmp = new PluginButton(currentPlugin);
-                    tmp.Click += new RoutedEventHandler(ToggleButton_Click);
+                    PluginButton clonedButton = new PluginButton(currentPlugin);
+                    clonedButton.Click += new RoutedEventHandler(ToggleButton_Click);
 
-                    listPluginButtonsFavorites.Add(tmp);
+                    listPluginButtonsFavorites.Add(clonedButton);
 
                     SyncFavoriteStatus(currentPlugin.UniqueID, true);
                 }
@@ -463,8 +463,8 @@ namespace ScriptPortal.Vegas.TransitionWPF
                     listPluginButtonsFavorites.Remove(existPlugin);
                     SyncFavoriteStatus(currentPlugin.UniqueID, false);
 
-                    //Collection 'listPluginButtonFavorites' cannot be updated, 
-                    //therefore if has no item give to clear ItemSource of List
+                    //With no favourite left, nothing selects a plugin on that tab, so its preset
+                    //list is cleared here
                     if (!this.listPluginButtonsFavorites.Any())
                     {
                         m_Favorites_presetitems.ItemsSource = null;
@@ -566,7 +566,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
         {
             ScrollViewer scroll = sender as ScrollViewer;
 
-            if ((Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
+            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
             {
                 if (scroll != null)
                 {
@@ -591,10 +591,10 @@ namespace ScriptPortal.Vegas.TransitionWPF
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             base.SearchBox_TextChanged(sender, e);
-            //Afther Filter
+            //After filtering
             CollectionViewSource.GetDefaultView(m_All_category.ItemsSource).Refresh();
 
-            //Set fist Item as default Item
+            //Set first item as default item
             m_TabAll.IsSelected = false;
             m_TabAll.IsSelected = true;
         }
