@@ -64,7 +64,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             // handle any future changes to the collection
             listPluginButtonsFavorites.CollectionChanged += OnCollectionChanged;
 
-            // Setup the QWERTY handler
+            // Setup the text input handlers
             TextCompositionManager.AddPreviewTextInputHandler(m_Search_TextBox, OnPreviewTextInput);
             TextCompositionManager.AddTextInputStartHandler(m_Search_TextBox, OnPreviewTextInputStart);
             TextCompositionManager.AddTextInputUpdateHandler(m_Search_TextBox, OnPreviewTextInputUpdate);
@@ -251,7 +251,7 @@ namespace ScriptPortal.Vegas.TransitionWPF
             // PlugInNode
             PlugInNode p = item.GetNode();
 
-            // search plugin desctiption
+            // search plugin description
             try
             {
                 // The description is element 1 of the dictionary entry. If the ID is missing or
@@ -342,21 +342,19 @@ namespace ScriptPortal.Vegas.TransitionWPF
             {
                 DataObject dragData = new DataObject();
 
-                string path = selectedPresetItem.PlugInUniqueID;
+                string pluginId = selectedPresetItem.PlugInUniqueID;
                 // The drag payload always carries the plugin ID in braces. IDs that already
                 // contain "{" are left as they are, so they are never double-wrapped.
-                if (!path.Contains("{"))
-                    path = "{" + path + "}";
+                if (!pluginId.Contains("{"))
+                    pluginId = "{" + pluginId + "}";
 
-                string effectID = path;
-                
                 // create the PluginInfo Object
                 PluginInfo pluginInfo = new PluginInfo();
                 pluginInfo.Plugins = new PluginInfo.plugin[1];
                 pluginInfo.Plugins[0] = new PluginInfo.plugin(
                     "Video Composite FX",
-                    effectID,
-                    path,
+                    pluginId,
+                    pluginId,
                     selectedPresetItem.Index);
 
                 // serialize the Object
@@ -385,9 +383,9 @@ namespace ScriptPortal.Vegas.TransitionWPF
 
         protected override void PluginFavorites_MouseDown(object sender, RoutedEventArgs e)
         {
-            Image sender_icon   = (Image)sender;
-            Grid parent         = sender_icon.Parent as Grid;                            // content1 = parent you are looking for
-            PluginButton pluginButton = parent.TemplatedParent as PluginButton;
+            Image iconImage     = (Image)sender;
+            Grid grid           = iconImage.Parent as Grid;
+            PluginButton pluginButton = grid.TemplatedParent as PluginButton;
 
             pluginButton.IsFavorited = !pluginButton.IsFavorited; 
 
@@ -399,10 +397,10 @@ namespace ScriptPortal.Vegas.TransitionWPF
             {
                 // The favourites tab gets its own copy of the button with its own click handler.
                 // The button from the source tab stays in its own list.
-                PluginButton NewPButton = new PluginButton(pluginButton);
-                NewPButton.Click += new RoutedEventHandler(ToggleButton_Click);
+                PluginButton clonedButton = new PluginButton(pluginButton);
+                clonedButton.Click += new RoutedEventHandler(ToggleButton_Click);
 
-                listPluginButtonsFavorites.Add(NewPButton);
+                listPluginButtonsFavorites.Add(clonedButton);
                 SyncFavoriteStatus(pluginButton.UniqueID, true); 
             }
             else
@@ -446,12 +444,12 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 return;
 
             ScrollViewer scrollviewer = sender as ScrollViewer;
-            ListView listBox = scrollviewer.TemplatedParent as ListView;
+            ListView listView = scrollviewer.TemplatedParent as ListView;
 
             // With no selection (-1), the index starts at 0. The result is clamped to the list.
             // For example, with 5 items and index 4, Down gives 5, which is clamped to 4. An empty
             // list ends at -1, and nothing is raised.
-            int newIndex = listBox.SelectedIndex;
+            int newIndex = listView.SelectedIndex;
             if (newIndex < 0)
                 newIndex = 0;
 
@@ -464,19 +462,19 @@ namespace ScriptPortal.Vegas.TransitionWPF
                 newIndex--;
             }
             
-            // ensure that incremeting or decrementing newIndex doesn't result in invalid value.
+            // ensure that incrementing or decrementing newIndex doesn't result in invalid value.
             if (newIndex < 0)
                 newIndex = 0;
                 
-            if (newIndex >= listBox.Items.Count)
-                newIndex = listBox.Items.Count - 1;
+            if (newIndex >= listView.Items.Count)
+                newIndex = listView.Items.Count - 1;
                 
-            PluginButton Item = newIndex >= 0 ? listBox.Items[newIndex] as PluginButton : null;
-            if (Item != null)
+            PluginButton button = newIndex >= 0 ? listView.Items[newIndex] as PluginButton : null;
+            if (button != null)
             {
                 // raise new selection
-                Item.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                Item.IsChecked = true;
+                button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                button.IsChecked = true;
             }
             
             // The arrow key is handled, so the ScrollViewer never scrolls on arrow keys itself.
